@@ -1,0 +1,20 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Seltetix.MemberClient;
+
+/// <summary>
+/// 会员层级。
+/// </summary>
+public enum SeltetixMemberTier
+{
+    /// <summary>
+    /// Values rise with membership level; the shown code sets no other ordering rule.
+    /// </summary>
+    Guest = 0,
+    Registered = 1,
+    Paid = 2,
+}
