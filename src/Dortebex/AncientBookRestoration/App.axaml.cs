@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Net.Http;
 using System.IO.Pipes;
@@ -22,12 +23,17 @@ if(Services.ShortcutInstaller.Normalize("ctrl + alt + r")!="CTRL+ALT+R")throw ne
 Directory.CreateDirectory("BY/验收/V1.4.1");File.WriteAllText("BY/验收/V1.4.1/快捷键路由测试.txt","PASS: replace=1, clean=2; both Windows shortcut combinations normalize; invalid combinations rejected.");Console.WriteLine("ACTIVATION_SELF_TEST_OK");}
 }
 
-public class App : Application
+public partial class App : Application
 {
     public override void Initialize() { AvaloniaXamlLoader.Load(this); }
     
     public override void OnFrameworkInitializationCompleted()
     {
+        // Windows 图标字体受当前用户界面语言影响较大，与软件显示语言脱开以避免箭头等图标落到宽度为零的字符上。
+        CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.InvariantCulture;
+
+        // Only the classic desktop lifetime gets a main window; any other lifetime starts with
+        // none.
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d) {
             d.MainWindow = new MainWindow();
         }

@@ -18,7 +18,7 @@ sealed class Program {
         // These diagnostic and test modes require membership first. The Photoshop self-test needs
         // the Replacement entitlement and the others need Extraction. A failed check exits with
         // code 2.
-        if (args.Length != 0 && (args[0] == "--padding-sample" || args[0] == "--verify-fixture" || args[0] == "--diagnose" || args[0] == "--benchmark" || args[0] == "--ps-self-test")) {
+        if (args.Length != 0 && (args[0] == "--padding-sample" || args[0] == "--verify-fixture" || args[0] == "--fixture-check" || args[0] == "--diagnose" || args[0] == "--benchmark" || args[0] == "--ps-self-test")) {
             var activation = MembershipService.RequireAsync(args[0] == "--ps-self-test" ? "Replacement" : "Extraction").GetAwaiter().GetResult();
             if (!activation) { Console.Error.WriteLine(MembershipService.AuthorizationMessage); Environment.ExitCode = 2; return; }
         }
@@ -30,9 +30,11 @@ sealed class Program {
         if (args.Length == 2 && args[0]=="--replacement-ui-check") { ReplacementUiCheckPath = args[1]; UiCheckPath = args[1]; }
         if (args.Length == 2 && args[0] == "--ps-self-test") { PhotoshopSelfTest.Run(System.IO.Path.GetFullPath(args[1])).GetAwaiter().GetResult(); return; }
         if (args.Length == 3 && args[0] == "--padding-sample") { SelfTest.PaddingSample(args[1], args[2]); return; }
+        // With one path the output is written next to the input, e.g. page.png becomes page.padded.png.
+        if (args.Length == 2 && args[0] == "--padding-sample") { SelfTest.PaddingSample(args[1], Path.ChangeExtension(args[1], ".padded.png")); return; }
         if (args.Length == 2 && args[0]=="--ui-check") UiCheckPath=args[1];
         if (args.Length == 2 && args[0]=="--hole-fill-ui-check") { UiCheckPath=args[1]; HoleFillUiCheck=true; }
-        if (args.Length == 2 && args[0] == "--verify-fixture") { SelfTest.VerifyFixture(args[1]); return; }
+        if (args.Length == 2 && (args[0] == "--verify-fixture" || args[0] == "--fixture-check")) { SelfTest.VerifyFixture(args[1]); return; }
         if (args.Length == 2 && args[0] == "--diagnose") { SelfTest.Diagnose(args[1]); return; }
         if (args.Length == 1 && args[0]=="--self-test") { SelfTest.Run(); return; }
         if (args.Length == 2 && args[0] == "--benchmark") { SelfTest.Benchmark(args[1]); return; }

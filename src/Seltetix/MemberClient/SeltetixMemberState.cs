@@ -1,12 +1,5 @@
 namespace Seltetix.MemberClient;
 
-public enum SeltetixMemberTier
-{
-    Guest,
-    Free,
-    Paid
-}
-
 public sealed class SeltetixMemberState
 {
     public bool OperationSucceeded { get; init; }

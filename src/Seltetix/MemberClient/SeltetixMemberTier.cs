@@ -15,6 +15,6 @@ public enum SeltetixMemberTier
     /// Values rise with membership level; the shown code sets no other ordering rule.
     /// </summary>
     Guest = 0,
-    Registered = 1,
+    Free = 1,
     Paid = 2,
 }

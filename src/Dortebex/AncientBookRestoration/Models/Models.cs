@@ -40,3 +40,14 @@ public sealed record NamedCharacterExport(
 
 /// <summary>Files produced by the character export.</summary>
 public sealed record CharacterExportReceipt(int Count, IReadOnlyList<string> Files);
+
+/// <summary>Detection settings; the defaults are the main window's starting values.</summary>
+public sealed class ExtractionParameters
+{
+  public byte AlphaThreshold { get; init; } = 10;
+  public int MinArea { get; init; } = 20;
+  public int MinWidth { get; init; } = 2;
+  public int MinHeight { get; init; } = 2;
+  public int MergeDistance { get; init; } = 2;
+  public bool IgnorePunctuationCircles { get; init; } = true;
+}

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         base.OnClosing(e);
     }
 
-    private void CaptureUi(string name, double scale)
+    private void CaptureUi(string name, double scale = 1)
     {
         // Pixel size and DPI are both scaled, so a scale of 2 gives an image twice the window size
         // at 192 DPI with the same layout.

@@ -7,11 +7,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Rendering;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Dortebex.AncientBookRestoration.ClipboardSharp;
 using Dortebex.AncientBookRestoration.Controls;
 using Dortebex.AncientBookRestoration.Models;
 using Dortebex.AncientBookRestoration.Services;
-using Dortebex.AncientBookRestoration.Services.Cleanup;
 using SkiaSharp;
 using System;
 using System.IO;
@@ -20,8 +18,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using ToolGood.Words.Pinyin;
-using BmpFileHeader = Dortebex.AncientBookRestoration.Services.BmpFileHeader;
-using MidStack = Dortebex.AncientBookRestoration.Services.MidStack;
 
 namespace Dortebex.AncientBookRestoration.Views;
 
@@ -126,7 +122,7 @@ public partial class MainWindow : Window
             await LoadImageAsync(file); Preview.VerifyViewport(); Preview.SetZoom(1); await Task.Delay(250);
             CaptureUi("zoom100");
             ExportDirectoryInput.Text = Path.GetFullPath(Program.UiCheckPath);
-            OcrNamingCheck.IsChecked = false; Export_Click(null, new RoutedEventArgs());
+            OcrNamingCheck.IsChecked = false; ExtractSelectedClicked(null, new RoutedEventArgs());
             while (exporting) await Task.Delay(100);
             CaptureUi("export-complete");
         }

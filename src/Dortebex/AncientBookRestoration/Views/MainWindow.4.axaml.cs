@@ -530,7 +530,7 @@ public partial class MainWindow : Window
 
         // Sits outside the ScrollViewer in the Auto row, so it stays visible however long the
         // parameter list grows.
-        var exportButton = ActionButton("批量导出 PNG", Export_Click, "按当前识别和人工合并结果导出，不带蓝色笔刷线。");
+        var exportButton = ActionButton("批量导出 PNG", ExtractSelectedClicked, "按当前识别和人工合并结果导出，不带蓝色笔刷线。");
         exportButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         exportButton.HorizontalContentAlignment = HorizontalAlignment.Center;
         exportButton.VerticalContentAlignment = VerticalAlignment.Center;

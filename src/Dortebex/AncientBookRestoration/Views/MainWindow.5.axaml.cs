@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -13,7 +12,6 @@ using Avalonia.Media.Imaging;
 using SkiaSharp;
 using Dortebex.AncientBookRestoration.Models;
 using Dortebex.AncientBookRestoration.Services;
-using Dortebex.AncientBookRestoration.ViewModels;
 
 namespace Dortebex.AncientBookRestoration.Views;
 
@@ -39,6 +37,7 @@ public partial class MainWindow : Window
         exporting = true;
         WorkspaceGrid.IsEnabled = false;
         var watch = Stopwatch.StartNew();
+        var lastPercent = -1;
         try
         {
             if (!await MembershipService.RequireAsync("Extraction"))
@@ -105,14 +104,13 @@ public partial class MainWindow : Window
                 }
             }
 
-            var lastPercent = -1;
             // The Progress instance is created on the UI thread, so its callback runs there too.
             var ocrProgress = named is null ? null : new Progress<int>(done => ReportExportProgress(done, named.Count));
             var count = named is null
                 ? await Task.Run(() => CharacterExtractor.Export(
                     source, selected, path, padding,
                     (done, total) => ReportExportProgress(done, total)))
-                : (await Task.Run(() => NamedCharacterExporter.DaoChu(
+                : (await Task.Run(() => NamedCharacterExporter.Export(
                     source, named, path, padding, ocrProgress))).Count;
             watch.Stop();
             ExportProgressBar.Value = 100;

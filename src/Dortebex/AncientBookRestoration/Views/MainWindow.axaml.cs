@@ -241,7 +241,7 @@ public partial class MainWindow : Window
                 CaptureUi("zoom100");
                 ExportDirectoryInput.Text = Path.GetFullPath(Program.UiCheckPath);
                 OcrNamingCheck.IsChecked = false;
-                Export_Click(null, new Avalonia.Interactivity.RoutedEventArgs());
+                ExtractSelectedClicked(null, new Avalonia.Interactivity.RoutedEventArgs());
                 while (exporting) await Task.Delay(100);
                 CaptureUi("export-complete");
             }

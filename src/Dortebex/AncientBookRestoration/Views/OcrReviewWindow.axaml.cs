@@ -167,7 +167,7 @@ public partial class OcrReviewWindow : Window
         {
             tiaomu[suoyin].Suggestion = jieguo[suoyin];
             tiaomu[suoyin].Name = jieguo[suoyin].SuggestedName;
-            tiaomu[suoyin].Pinyin = PinyinService.HuoQPinyin(tiaomu[suoyin].Name);
+            tiaomu[suoyin].Pinyin = PinyinService.GetPinyin(tiaomu[suoyin].Name);
         }
         working = false;
         ProgressBar.IsIndeterminate = false;
@@ -276,7 +276,7 @@ public partial class OcrReviewWindow : Window
                 xiang.Name = mingcheng.Text ?? "";
                 // Editing the name regenerates pinyin and overwrites any manual pinyin. Setting
                 // pinyin.Text below also fires the pinyin handler.
-                xiang.Pinyin = PinyinService.HuoQPinyin(xiang.Name.Trim());
+                xiang.Pinyin = PinyinService.GetPinyin(xiang.Name.Trim());
                 pinyin.Text = xiang.Pinyin;
                 GaiDJilu();
             };

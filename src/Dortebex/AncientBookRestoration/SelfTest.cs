@@ -2,60 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Avalonia;
 using SkiaSharp;
 using Dortebex.AncientBookRestoration.Models;
 using Dortebex.AncientBookRestoration.Services;
 
 namespace Dortebex.AncientBookRestoration;
-
-/// <summary>
-/// Entry point: a recognised command-line mode runs headless and returns before Avalonia starts,
-/// and anything else opens the workbench.
-/// </summary>
-internal static class Program
-{
-    [STAThread]
-    public static int Main(string[] args)
-    {
-        // Each diagnostic mode needs exactly one argument; a missing or extra argument falls
-        // through to the GUI, except --self-test, which ignores extra arguments.
-        if (args.Length == 2 && args[0] == "--padding-sample") {
-            // The output is written next to the input, for example page.png becomes
-            // page.padded.png.
-            SelfTest.PaddingSample(args[1], Path.ChangeExtension(args[1], ".padded.png"));
-            return 0;
-        }
-
-        if (args.Length == 2 && args[0] == "--fixture-check") {
-            SelfTest.VerifyFixture(args[1]);
-            return 0;
-        }
-
-        if (args.Length == 2 && args[0] == "--diagnose") {
-            SelfTest.Diagnose(args[1]);
-            return 0;
-        }
-
-        if (args.Length == 2 && args[0] == "--benchmark") {
-            SelfTest.Benchmark(args[1]);
-            return 0;
-        }
-
-        if (args.Length > 0 && args[0] == "--self-test") {
-            SelfTest.Run();
-            return 0;
-        }
-        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
-        return 0;
-    }
-
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>()
-                  .UsePlatformDetect()
-                  .WithInterFont()
-                  .LogToTrace();
-}
 
 internal static class SelfTest
 {

@@ -1,0 +1,54 @@
+using Dortebex.AncientBookRestoration;
+using Dortebex.AncientBookRestoration.Services;
+
+namespace AncientBookRestoration.Tests;
+
+// Changes the working folder and the exit code, both process-wide.
+[Collection(nameof(ShortcutTests))]
+public sealed class MemberTests
+{
+    [Fact]
+    public void MemberClientDeniesRevokesGraceAndLogsOutThroughTheCache()
+    {
+        // J14 against a fake HttpMessageHandler, the cache running through the DPAPI stand-in.
+        string folder = Directory.CreateTempSubdirectory("member-selftest-").FullName, previous = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = folder;
+            Directory.CreateDirectory(Path.Combine("BY", "验收", "V1.4.1"));
+            MembershipSelfTest.Run();
+            Assert.StartsWith("PASS:", File.ReadAllText(Path.Combine("BY", "验收", "V1.4.1", "member-result.txt")));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = previous;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Theory]
+    [InlineData("--verify-fixture")]
+    [InlineData("--fixture-check")]
+    [InlineData("--padding-sample")]
+    public void GatedModesRefuseWithExitCodeTwoOnLinux(string mode)
+    {
+        Assert.SkipWhen(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS(), "members can log in there");
+        var error = new StringWriter();
+        var console = Console.Error;
+        string sample = Path.Combine(Path.GetTempPath(), "gate-" + Guid.NewGuid().ToString("N") + ".png");
+        try
+        {
+            Console.SetError(error);
+            Program.Main([mode, sample]);
+            Assert.Equal(2, Environment.ExitCode);
+            Assert.Equal("会员登录支持 Windows 和 macOS。", MembershipService.State.Message);
+            Assert.Contains(MembershipService.AuthorizationMessage, error.ToString());
+            Assert.False(File.Exists(Path.ChangeExtension(sample, ".padded.png")));
+        }
+        finally
+        {
+            Console.SetError(console);
+            Environment.ExitCode = 0;
+        }
+    }
+}
