@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Dortebex.AncientBookRestoration.Services;
 using Dortebex.AncientBookRestoration.Views;
 
 namespace AncientBookRestoration.Tests;
@@ -27,6 +28,27 @@ public sealed class MainWindowTests
             window.FindControl<Button>(tab)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             AssertShown(panel);
         }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AGatedToolWithoutRightsShowsTheNoticeAndOpensTheMemberWindow()
+    {
+        Assert.SkipWhen(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS(), "members can log in there");
+        var window = new MainWindow();
+        window.Show();
+        Assert.False(await MembershipService.RequireAsync("Extraction"));
+        MemberWindow? member = null;
+        for (int i = 0; i < 100 && member is null; i++, await Task.Delay(20)) member = window.OwnedWindows.OfType<MemberWindow>().FirstOrDefault();
+        Assert.NotNull(member);
+        Assert.Equal(MembershipService.AuthorizationMessage, window.FindControl<TextBlock>("StatusText")!.Text);
+        member.FindControl<TextBox>("Account")!.Text = "reader";
+        member.FindControl<TextBox>("Password")!.Text = "secret";
+        member.FindControl<Button>("Submit")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var notice = member.FindControl<TextBlock>("Notice")!;
+        for (int i = 0; i < 100 && notice.Text != "会员登录支持 Windows 和 macOS。"; i++) await Task.Delay(20);
+        Assert.Equal("会员登录支持 Windows 和 macOS。", notice.Text);
+        member.Close();
         window.Close();
     }
 }
