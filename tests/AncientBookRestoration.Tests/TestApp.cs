@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(AncientBookRestoration.Tests.TestApp))]
+// Several tests set process-wide state (Program.UiCheckPath, the working folder, the console), so none run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AncientBookRestoration.Tests;
 

@@ -406,6 +406,7 @@ public partial class HoleFillPanel : UserControl
         processed = preview;
         CompareButton.IsEnabled = true;
         Preview.SetImage(processed, true);
+        UpdateLayout(); // 面板刚显示时尚未布局；先完成布局，免得挂起的适应画布稍后覆盖 1.2 倍缩放。
         Preview.SetZoom(1.2);
         // 只切前后图，不触发完整预览；否则会重算并重置缩放。
         Compare_Click(null, new()); Compare_Click(null, new());

@@ -157,7 +157,8 @@ public partial class MainWindow : Window
                 catch (Exception ex)
                 {
                     File.WriteAllText(Path.Combine(Program.UiCheckPath!, "ui-error.txt"), ex.ToString());
-                    Environment.ExitCode = 1;
+                    // The lifetime sets the exit code when it shuts down, so the failure is handed to it.
+                    (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown(1);
                 }
                 Close(); return;
             }
@@ -261,6 +262,7 @@ public partial class MainWindow : Window
                 while (exporting) await Task.Delay(100);
                 CaptureUi("export-complete");
             }
+            File.WriteAllText(Path.Combine(Program.UiCheckPath, "ui-checks.txt"), "PASS: every module, the member window, 125% render and the compact size captured; the test image, when present, fitted, shown at 100% and its export tried.");
             Close();
         };
     }
