@@ -38,4 +38,24 @@ public sealed class UiCheckTests
             Directory.Delete(output, true);
         }
     }
+
+    /// <summary>J12: the library scan, search by pinyin and by character, and the preview, as --replacement-ui-check runs them.</summary>
+    [AvaloniaFact]
+    public async Task ReplacementCheckPassesOnTheFixtureLibrary()
+    {
+        var output = Directory.CreateTempSubdirectory("replacement-check-").FullName;
+        var panel = new ReplacementWindow();
+        var window = new Window { Width = 1280, Height = 900, Content = panel };
+        try
+        {
+            window.Show();
+            await panel.VerifyUiAsync(output, Path.Combine(RepoRoot(), "BY", "测试用字库"));
+            Assert.StartsWith("LIBRARY_OK: 57 files", File.ReadAllText(Path.Combine(output, "library-test.txt")));
+        }
+        finally
+        {
+            window.Close();
+            Directory.Delete(output, true);
+        }
+    }
 }
