@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Dortebex.AncientBookRestoration.Services;
 using Dortebex.AncientBookRestoration.Views;
 
@@ -49,6 +50,24 @@ public sealed class MainWindowTests
         for (int i = 0; i < 100 && notice.Text != "会员登录支持 Windows 和 macOS。"; i++) await Task.Delay(20);
         Assert.Equal("会员登录支持 Windows 和 macOS。", notice.Text);
         member.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheGearOpensTheShortcutDialogWhoseSaveShowsTheMessage()
+    {
+        Assert.SkipWhen(OperatingSystem.IsWindows() || OperatingSystem.IsMacOS(), "saving installs real shortcuts there");
+        var window = new MainWindow();
+        window.Show();
+        window.FindControl<Button>("SettingsButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Window? dialog = null;
+        for (int i = 0; i < 100 && dialog is null; i++, await Task.Delay(20)) dialog = window.OwnedWindows.FirstOrDefault();
+        Assert.Equal("Windows 全局快捷键", dialog!.Title);
+        var inputs = dialog.GetLogicalDescendants().OfType<TextBox>().ToList();
+        Assert.Equal(["ALT+R", "CTRL+ALT+R"], inputs.Select(box => box.Text));
+        dialog.GetLogicalDescendants().OfType<Button>().Single(button => (string?)button.Content == "保存").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text == "Windows 全局快捷键只能在 Windows 设置。");
+        dialog.Close();
         window.Close();
     }
 }
