@@ -3,8 +3,6 @@ using SkiaSharp;
 
 namespace AncientBookRestoration.Tests;
 
-// Captures the console, which is process-wide.
-[Collection(nameof(ShortcutTests))]
 public sealed class DiagnosticModeTests
 {
     [Fact]
@@ -28,18 +26,13 @@ public sealed class DiagnosticModeTests
             using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
             File.WriteAllBytes(page, data.ToArray());
         }
-        var output = new StringWriter();
-        var console = Console.Out;
-        try
+        string text = SelfTestRunner.Run(folder, () =>
         {
-            Console.SetOut(output);
             SelfTest.VerifyFixture(page);
             SelfTest.Diagnose(page);
             SelfTest.Benchmark(page);
             SelfTest.PaddingSample(page, Path.ChangeExtension(page, ".padded.png"));
-        }
-        finally { Console.SetOut(console); }
-        string text = output.ToString();
+        });
         Assert.Contains("FIXTURE_OK: 9 circles at alpha10/20/24", text);
         Assert.Contains("IMAGE 460x1600", text);
         Assert.Contains("DEFAULT_ALPHA10 regions=9 ignored=9", text);

@@ -6,11 +6,6 @@ using Xunit;
 
 namespace AncientBookRestoration.Tests;
 
-// The self-test changes the working folder, which is process-wide, so this collection runs alone.
-[CollectionDefinition(nameof(DotCleanTests), DisableParallelization = true)]
-public sealed class DotCleanTestsCollection;
-
-[Collection(nameof(DotCleanTests))]
 public sealed class DotCleanTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("dotclean-").FullName;
@@ -21,20 +16,7 @@ public sealed class DotCleanTests : IDisposable
     [Fact]
     public void IntegrationSelfTest_passes_its_dot_clean_checks()
     {
-        string previous = Environment.CurrentDirectory;
-        TextWriter console = Console.Out, output = new StringWriter();
-        try
-        {
-            Environment.CurrentDirectory = folder;
-            Console.SetOut(output);
-            IntegrationSelfTest.Run();
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Environment.CurrentDirectory = previous;
-        }
-        Assert.Contains("INTEGRATION_SELF_TEST_OK", output.ToString());
+        Assert.Contains("INTEGRATION_SELF_TEST_OK", SelfTestRunner.Run(folder, IntegrationSelfTest.Run));
     }
 
     [Fact]

@@ -3,27 +3,17 @@ using Dortebex.AncientBookRestoration.Services;
 
 namespace AncientBookRestoration.Tests;
 
-// Changes the working folder and the exit code, both process-wide.
-[Collection(nameof(ShortcutTests))]
 public sealed class MemberTests
 {
     [Fact]
     public void MemberClientDeniesRevokesGraceAndLogsOutThroughTheCache()
     {
         // J14 against a fake HttpMessageHandler, the cache running through the DPAPI stand-in.
-        string folder = Directory.CreateTempSubdirectory("member-selftest-").FullName, previous = Environment.CurrentDirectory;
-        try
-        {
-            Environment.CurrentDirectory = folder;
-            Directory.CreateDirectory(Path.Combine("BY", "验收", "V1.4.1"));
-            MembershipSelfTest.Run();
-            Assert.StartsWith("PASS:", File.ReadAllText(Path.Combine("BY", "验收", "V1.4.1", "member-result.txt")));
-        }
-        finally
-        {
-            Environment.CurrentDirectory = previous;
-            Directory.Delete(folder, true);
-        }
+        string folder = Directory.CreateTempSubdirectory("member-selftest-").FullName, report = Path.Combine(folder, "BY", "验收", "V1.4.1");
+        Directory.CreateDirectory(report);
+        Assert.Contains("MEMBER_SELF_TEST_OK", SelfTestRunner.Run(folder, MembershipSelfTest.Run));
+        Assert.StartsWith("PASS:", File.ReadAllText(Path.Combine(report, "member-result.txt")));
+        Directory.Delete(folder, true);
     }
 
     [Theory]

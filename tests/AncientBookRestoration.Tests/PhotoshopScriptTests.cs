@@ -55,10 +55,12 @@ public class PhotoshopScriptTests
     [Fact]
     public void MacAdapterSelfTest_ReportsPassAndSkipsMacOnlyChecks()
     {
-        MacAdapterSelfTest.Run();
-        var report = File.ReadAllText(Path.Combine(Environment.CurrentDirectory, "BY", "验收", "V1.4.1", "mac-adapter-result.txt"));
+        string folder = Directory.CreateTempSubdirectory("mac-adapter-").FullName;
+        var report = SelfTestRunner.Run(folder, MacAdapterSelfTest.Run);
         Assert.Contains("PASS: AppleScript escaping, embedded JSX", report);
         Assert.Contains(OperatingSystem.IsMacOS() ? "PASS: native Keychain" : "SKIP: native Mac Keychain", report);
+        Assert.Equal(report, File.ReadAllText(Path.Combine(folder, "BY", "验收", "V1.4.1", "mac-adapter-result.txt")) + Environment.NewLine);
+        Directory.Delete(folder, true);
     }
 
     [Fact]

@@ -4,32 +4,13 @@ using Xunit;
 
 namespace AncientBookRestoration.Tests;
 
-// The self-test changes the working folder and the settings tests redirect XDG_DATA_HOME, both
-// process-wide, so this collection runs alone.
-[CollectionDefinition(nameof(ShortcutTests), DisableParallelization = true)]
-public sealed class ShortcutTestsCollection;
-
-[Collection(nameof(ShortcutTests))]
 public sealed class ShortcutTests
 {
     [Fact]
     public void ActivationSelfTest_routes_both_pipes_and_writes_its_report()
     {
-        string folder = Directory.CreateTempSubdirectory("shortcut-selftest-").FullName, previous = Environment.CurrentDirectory;
-        var output = new StringWriter();
-        var console = Console.Out;
-        try
-        {
-            Environment.CurrentDirectory = folder;
-            Console.SetOut(output);
-            ActivationSelfTest.Run();
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Environment.CurrentDirectory = previous;
-        }
-        Assert.Contains("ACTIVATION_SELF_TEST_OK", output.ToString());
+        string folder = Directory.CreateTempSubdirectory("shortcut-selftest-").FullName;
+        Assert.Contains("ACTIVATION_SELF_TEST_OK", SelfTestRunner.Run(folder, ActivationSelfTest.Run));
         Assert.StartsWith("PASS: replace=1, clean=2", File.ReadAllText(Path.Combine(folder, "BY", "验收", "V1.4.1", "快捷键路由测试.txt")));
         Directory.Delete(folder, true);
     }

@@ -14,3 +14,25 @@ public static class TestApp
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
+
+/// <summary>Runs a self-test as its command-line mode does, from a working folder, and returns what it printed.</summary>
+public static class SelfTestRunner
+{
+    public static string Run(string folder, Action selfTest)
+    {
+        string previous = Environment.CurrentDirectory;
+        TextWriter console = Console.Out, output = new StringWriter();
+        try
+        {
+            Environment.CurrentDirectory = folder;
+            Console.SetOut(output);
+            selfTest();
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Environment.CurrentDirectory = previous;
+        }
+        return output.ToString();
+    }
+}
