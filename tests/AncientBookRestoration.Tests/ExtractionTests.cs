@@ -7,7 +7,8 @@ namespace AncientBookRestoration.Tests;
 
 public class ExtractionTests
 {
-    static SKBitmap Page()
+    /// <summary>A transparent page with two 10×10 ink squares, 5 pixels apart.</summary>
+    internal static SKBitmap Page()
     {
         var page = new SKBitmap(60, 40, SKColorType.Bgra8888, SKAlphaType.Premul);
         page.Erase(SKColors.Transparent);

@@ -5,7 +5,6 @@ using Avalonia.LogicalTree;
 using Dortebex.AncientBookRestoration.Models;
 using Dortebex.AncientBookRestoration.Services;
 using Dortebex.AncientBookRestoration.Views;
-using SkiaSharp;
 
 namespace AncientBookRestoration.Tests;
 
@@ -14,14 +13,7 @@ public sealed class OcrReviewTests
     [AvaloniaFact]
     public async Task WithoutTheModelTheWindowSaysSoAndManualNamesExport()
     {
-        using var page = new SKBitmap(60, 40, SKColorType.Bgra8888, SKAlphaType.Premul);
-        page.Erase(SKColors.Transparent);
-        using (var canvas = new SKCanvas(page))
-        using (var paint = new SKPaint { Color = SKColors.Black })
-        {
-            canvas.DrawRect(10, 10, 10, 10, paint);
-            canvas.DrawRect(35, 10, 10, 10, paint);
-        }
+        using var page = ExtractionTests.Page();
         var regions = CharacterExtractor.Detect(page, new ExtractionParameters { MinArea = 10, MergeDistance = 0 }).Regions;
         var owner = new Window { Width = 1200, Height = 900 };
         owner.Show();
