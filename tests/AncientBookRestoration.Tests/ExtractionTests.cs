@@ -125,6 +125,7 @@ public class ExtractionTests
             Assert.Equal(4, library.Count);
             Assert.Contains(library, item => item.Character == "識" && item.Pinyin == "shi" && item.RelativePath == Path.Combine("子", "識-shi_2.png"));
             Assert.Contains(library, item => item.Character == "之" && item.Pinyin == "");
+            Assert.Contains(library, item => item.RelativePath == "x-y.png" && item.Character == "" && item.Label == "待标注 · x-y.png");
             Assert.Equal(2, CharacterLibrary.Search(library, " SHI ").Count());
             Assert.Equal(2, CharacterLibrary.Search(library, "識").Count());
             Assert.Equal(4, CharacterLibrary.Search(library, "").Count());

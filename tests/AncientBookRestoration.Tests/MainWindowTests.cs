@@ -1,6 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.LogicalTree;
 using Dortebex.AncientBookRestoration.Services;
 using Dortebex.AncientBookRestoration.Views;
@@ -69,5 +74,40 @@ public sealed class MainWindowTests
         Assert.Contains(dialog.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text == "Windows 全局快捷键只能在 Windows 设置。");
         dialog.Close();
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ADroppedPngIsDetectedAndAFileThatCannotBeDecodedKeepsIt()
+    {
+        // J3 through the drop zone: a page, then a file that is not a PNG inside.
+        var window = new MainWindow();
+        window.Show();
+        window.FindControl<Button>("ExtractionTab")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.UpdateLayout();
+        string folder = Directory.CreateTempSubdirectory("drop-").FullName, page = Path.Combine(folder, "page.png"), broken = Path.Combine(folder, "broken.png");
+        using (var bitmap = ExtractionTests.Page()) File.WriteAllBytes(page, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        File.WriteAllText(broken, "not a png");
+        var status = window.FindControl<TextBlock>("StatusText")!;
+        async Task Drop(string path)
+        {
+            var data = new DataTransfer();
+            data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(path))!));
+            var zone = window.FindControl<Control>("DropZone")!;
+            var point = zone.TranslatePoint(new Point(zone.Bounds.Width / 2, zone.Bounds.Height / 2), window)!.Value;
+            window.DragDrop(point, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+            window.DragDrop(point, RawDragEventType.Drop, data, DragDropEffects.Copy);
+            for (int i = 0; i < 100 && status.Text == "松开鼠标即可导入 PNG"; i++) await Task.Delay(20);
+        }
+        await Drop(page);
+        Assert.Equal("识别区域：2", window.FindControl<TextBlock>("CountText")!.Text);
+        await Drop(broken);
+        Assert.StartsWith("导入失败", status.Text);
+        // A new alpha threshold re-detects from the image still loaded.
+        window.FindControl<NumericUpDown>("AlphaInput")!.Value = 20;
+        for (int i = 0; i < 100 && status.Text != "预览已更新\u3000人工合并笔画：0"; i++) await Task.Delay(20);
+        Assert.Equal("预览已更新\u3000人工合并笔画：0", status.Text);
+        Assert.Equal("识别区域：2", window.FindControl<TextBlock>("CountText")!.Text);
+        window.Close();
+        Directory.Delete(folder, true);
     }
 }

@@ -53,9 +53,9 @@ public static class CharacterLibrary
             if (!string.Equals(Path.GetExtension(file), ".png", StringComparison.OrdinalIgnoreCase) || IsMacMetadata(directory, file)) continue;
             string name = Path.GetFileNameWithoutExtension(file);
             int dash = name.IndexOf('-');
-            // A dash after position 0 splits "字-pinyin"; a name without one falls back to
-            // DuQMingcheng, which may yield an empty character.
-            string character = dash > 0 ? name[..dash] : CharacterNaming.DuQMingcheng(name);
+            // A dash after position 0 splits "字-pinyin"; DuQMingcheng keeps the part before it only
+            // when that is one Han character, and may yield an empty character.
+            string character = CharacterNaming.DuQMingcheng(name);
             string body = dash > 0 ? name[(dash + 1)..] : "", pinyin = body;
             int index = pinyin.LastIndexOf('_');
             // Strips a trailing numeric counter, e.g. "ying_2" becomes "ying"; "ying_" is also

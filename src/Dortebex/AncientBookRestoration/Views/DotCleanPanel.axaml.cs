@@ -252,7 +252,7 @@ public partial class DotCleanPanel : UserControl
             export = null;
         }
         catch (Exception ex) { Status.Text = ex.Message; }
-        finally { IsBusy = false; FileActions.IsEnabled = true; RunButton.IsEnabled = true; }
+        finally { if (export != null && File.Exists(export)) File.Delete(export); IsBusy = false; FileActions.IsEnabled = true; RunButton.IsEnabled = true; }
     }
 
     private async void Run_Click(object? sender, RoutedEventArgs e)

@@ -665,16 +665,17 @@ public partial class MainWindow : Window
     {
         try
         {
-            // The previous image is disposed before decoding; if decoding fails, yuantu still
-            // refers to the disposed bitmap, and the later state resets are skipped.
-            yuantu?.Dispose();
+            // The previous image is disposed only once the new one is decoded; if decoding fails,
+            // yuantu keeps the previous image, and the later state resets are skipped.
             await using var stream = await file.OpenReadAsync();
             using SKBitmap bitmap = SKBitmap.Decode(stream)
                 ?? throw new InvalidDataException("无法解码该 PNG。文件可能已损坏。");
             // Pixels are copied to Bgra8888 so alpha extraction sees one fixed layout whatever
             // format the PNG decoded to.
-            yuantu = bitmap.Copy(SKColorType.Bgra8888)
+            var copy = bitmap.Copy(SKColorType.Bgra8888)
                 ?? throw new InvalidDataException("无法转换 PNG 像素格式。");
+            yuantu?.Dispose();
+            yuantu = copy;
             alphaPixels = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ExtractAlpha(yuantu);
             // Cached components and the threshold sentinel of -1 are reset so the next refresh
             // always rebuilds components for the new image.
@@ -720,10 +721,12 @@ public partial class MainWindow : Window
             return;
         }
         var files = e.DataTransfer.TryGetFiles();
-        // Only the first PNG is loaded; the note tells the user the others were dropped.
-        if (files != null && files.OfType<IStorageFile>().Count(item => IsPng(item.Name)) > 1)
-            StatusText.Text = "检测到多张 PNG，本次只导入第一张。";
+        bool several = files != null && files.OfType<IStorageFile>().Count(item => IsPng(item.Name)) > 1;
         await LoadImageAsync(file);
+        // Only the first PNG is loaded; the note, added after the load's own status, tells the
+        // user the others were dropped.
+        if (several)
+            StatusText.Text += "\u3000检测到多张 PNG，本次只导入第一张。";
     }
 
     private static IStorageFile? FindFirstPng(DragEventArgs e)

@@ -131,8 +131,11 @@ public partial class MemberWindow : Window
             ? $"账号：{state.Account}\n会员等级：{state.MemberLevel}\n有效期：{state.ExpireAt}\n{state.AuthNotice}"
             : "";
         XianSTishi(string.IsNullOrWhiteSpace(state.Message) ? "请登录轻稳堂会员账号。" : state.Message, state);
-        (Avatar.Source as IDisposable)?.Dispose();
+        // The shown avatar is disposed only once the new one has replaced it, so no render pass
+        // during the load meets a disposed bitmap.
+        var shown = Avatar.Source as IDisposable;
         Avatar.Source = await MembershipService.LoadAvatarAsync(state.AvatarUrl);
+        shown?.Dispose();
     }
 
     private async Task Run(Func<Task> action, bool login = false)
