@@ -500,9 +500,9 @@ public sealed class SeltetixMemberClient : IDisposable
 
     private string AbsoluteUrl(string value)
     {
-        // Absolute URLs and blank values pass through unchanged; relative paths are joined to
-        // BaseUrl.
-        if (string.IsNullOrWhiteSpace(value) || Uri.TryCreate(value, UriKind.Absolute, out _)) return value;
+        // Absolute URLs and blank values pass through unchanged; relative paths, root-relative ones
+        // too (which Unix would read as absolute file paths), are joined to BaseUrl.
+        if (string.IsNullOrWhiteSpace(value) || !value.StartsWith('/') && Uri.TryCreate(value, UriKind.Absolute, out _)) return value;
         return options.BaseUrl.TrimEnd('/') + "/" + value.TrimStart('/');
     }
 
