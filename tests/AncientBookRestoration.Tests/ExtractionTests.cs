@@ -97,8 +97,8 @@ public class ExtractionTests
     [InlineData("𠀀", "𠀀")]
     public void NamesMustBeOneHanCharacter(string name, string? expected)
     {
-        if (expected is null) Assert.Throws<ArgumentException>(() => CharacterNaming.JianCMingcheng(name));
-        else Assert.Equal(expected, CharacterNaming.JianCMingcheng(name));
+        if (expected is null) Assert.Throws<ArgumentException>(() => CharacterNaming.ValidateName(name));
+        else Assert.Equal(expected, CharacterNaming.ValidateName(name));
     }
 
     [Theory]
@@ -108,8 +108,8 @@ public class ExtractionTests
     [InlineData("zhi2", null)]
     public void PinyinMustBeOneBareSyllable(string pinyin, string? expected)
     {
-        if (expected is null) Assert.Throws<ArgumentException>(() => CharacterNaming.JianCPinyin(pinyin));
-        else Assert.Equal(expected, CharacterNaming.JianCPinyin(pinyin));
+        if (expected is null) Assert.Throws<ArgumentException>(() => CharacterNaming.ValidatePinyin(pinyin));
+        else Assert.Equal(expected, CharacterNaming.ValidatePinyin(pinyin));
     }
 
     [Fact]

@@ -53,9 +53,9 @@ public static class CharacterLibrary
             if (!string.Equals(Path.GetExtension(file), ".png", StringComparison.OrdinalIgnoreCase) || IsMacMetadata(directory, file)) continue;
             string name = Path.GetFileNameWithoutExtension(file);
             int dash = name.IndexOf('-');
-            // A dash after position 0 splits "字-pinyin"; DuQMingcheng keeps the part before it only
-            // when that is one Han character, and may yield an empty character.
-            string character = CharacterNaming.DuQMingcheng(name);
+            // A dash after position 0 splits "字-pinyin"; CharacterFromName keeps the part before it
+            // only when that is one Han character, and may yield an empty character.
+            string character = CharacterNaming.CharacterFromName(name);
             string body = dash > 0 ? name[(dash + 1)..] : "", pinyin = body;
             int index = pinyin.LastIndexOf('_');
             // Strips a trailing numeric counter, e.g. "ying_2" becomes "ying"; "ying_" is also
@@ -92,10 +92,10 @@ public static class CharacterNaming
     /// True only for exactly one code point inside the listed CJK ideograph blocks; surrogate pairs
     /// count as one rune, so extension characters pass.
     /// </summary>
-    public static bool ShiDHanzi(string mingcheng)
+    public static bool IsSingleHanCharacter(string text)
     {
-        if (string.IsNullOrEmpty(mingcheng)) return false;
-        var runes = mingcheng.EnumerateRunes().GetEnumerator();
+        if (string.IsNullOrEmpty(text)) return false;
+        var runes = text.EnumerateRunes().GetEnumerator();
         if (!runes.MoveNext()) return false;
         int value = runes.Current.Value;
         if (runes.MoveNext()) return false;
@@ -110,35 +110,35 @@ public static class CharacterNaming
     /// Returns the Han character from "字", "字-...", or "字_123"; any other shape gives an empty
     /// string.
     /// </summary>
-    public static string DuQMingcheng(string mingcheng)
+    public static string CharacterFromName(string name)
     {
-        if (ShiDHanzi(mingcheng))
-            return mingcheng;
-        int dash = mingcheng.IndexOf('-');
-        if (dash > 0 && ShiDHanzi(mingcheng[..dash]))
-            return mingcheng[..dash];
-        int underscore = mingcheng.LastIndexOf('_');
+        if (IsSingleHanCharacter(name))
+            return name;
+        int dash = name.IndexOf('-');
+        if (dash > 0 && IsSingleHanCharacter(name[..dash]))
+            return name[..dash];
+        int underscore = name.LastIndexOf('_');
         // Requires a non-empty all-digit suffix after the last underscore, so "字_" and "字_a" both
         // return empty.
-        if (underscore <= 0 || !ShiDHanzi(mingcheng[..underscore]) || underscore == mingcheng.Length - 1)
+        if (underscore <= 0 || !IsSingleHanCharacter(name[..underscore]) || underscore == name.Length - 1)
             return "";
-        string number = mingcheng[(underscore + 1)..];
+        string number = name[(underscore + 1)..];
         for (int i = 0; i < number.Length; i++)
         {
             if (number[i] is < '0' or > '9') return "";
         }
-        return mingcheng[..underscore];
+        return name[..underscore];
     }
     /// <summary>留空表示按字库编号原名导出；非空必须是单个汉字，避免生成无法识别的路径或多字标签。</summary>
-    public static string JianCMingcheng(string mingcheng)
+    public static string ValidateName(string name)
     {
-        mingcheng = mingcheng.Trim();
-        if (mingcheng.Length == 0) return "";
-        if (!ShiDHanzi(mingcheng)) throw new ArgumentException("字名只能填写一个汉字；留空按编号导出。请去掉标点、多字或路径符号。");
-        return mingcheng;
+        name = name.Trim();
+        if (name.Length == 0) return "";
+        if (!IsSingleHanCharacter(name)) throw new ArgumentException("字名只能填写一个汉字；留空按编号导出。请去掉标点、多字或路径符号。");
+        return name;
     }
     /// <summary>拼音只能是一个无声调的小写音节；留空则文件名只保留汉字。</summary>
-    public static string JianCPinyin(string pinyin)
+    public static string ValidatePinyin(string pinyin)
     {
         // ü and its toned forms map to v before accent stripping, because decomposition would
         // otherwise reduce ü to plain u.

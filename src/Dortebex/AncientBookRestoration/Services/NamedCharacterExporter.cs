@@ -10,8 +10,8 @@ public static class NamedCharacterExporter
 SKBitmap source,IReadOnlyList<NamedCharacterExport> exports,string directory,int padding,
 IProgress<int>? progress=null,CancellationToken cancellationToken=default)
     {
-        var names=exports.Select(x=>CharacterNaming.JianCMingcheng(x.Name)).ToArray();
-        var readings=exports.Select(x=>CharacterNaming.JianCPinyin(x.Pinyin)).ToArray();
+        var names=exports.Select(x=>CharacterNaming.ValidateName(x.Name)).ToArray();
+        var readings=exports.Select(x=>CharacterNaming.ValidatePinyin(x.Pinyin)).ToArray();
         // All names are validated before any file is written, so a bad entry fails the export
         // without leaving partial output.
         for(var i=0;i<exports.Count;i++)

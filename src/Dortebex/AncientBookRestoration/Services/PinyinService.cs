@@ -5,14 +5,14 @@ public static class PinyinService
 {
     public static string GetPinyin(string? hanzi)
     {
-        if(!CharacterNaming.ShiDHanzi(hanzi))return "";
+        if(!CharacterNaming.IsSingleHanCharacter(hanzi))return "";
         try
         {
             var raw = ToolGood.Words.Pinyin.WordsHelper.GetPinyin(hanzi!, false);
             // When the library returns the input unchanged, no reading was found and an empty
             // string is returned.
             if (string.Equals(raw, hanzi, StringComparison.Ordinal)) return "";
-            return CharacterNaming.JianCPinyin(raw);
+            return CharacterNaming.ValidatePinyin(raw);
         }
         catch
         {
