@@ -40,8 +40,8 @@ namespace Dortebex.AncientBookRestoration.Views;
 public partial class MainWindow : Window
 {
     private MemberWindow? memberDialog;
-    private SKBitmap? yuantu;
-    private ExtractionResult jianceJG;
+    private SKBitmap? sourceImage;
+    private ExtractionResult detection;
     private byte[]? alphaPixels;
     private CharacterExtractor.Prepared cachedComponents;
     /// <summary>
@@ -104,11 +104,11 @@ public partial class MainWindow : Window
             IgnorePunctuationCheck.IsChecked = prefs.IgnoreCircles;
             BrushCheck.IsChecked = prefs.BrushEnabled;
             Preview.BrushEnabled = prefs.BrushEnabled;
-            PaddingInput.Value = (decimal)prefs.Padding;
+            PaddingInput.Value = prefs.Padding;
             ExportDirectoryInput.Text = prefs.ExportDirectory;
             DiscardSmallCheck.IsChecked = prefs.DiscardSmall;
             OcrNamingCheck.IsChecked = prefs.EnableOcrOnExport;
-            MinExportPixelsInput.Value = (decimal)prefs.MinPixels;
+            MinExportPixelsInput.Value = prefs.MinPixels;
         }
         catch (Exception ex) { StatusText.Text = "设置读取失败，使用默认值：" + ex.Message; }
         ToolTip.SetTip(AlphaInput, "透明度阈值1–255；越大越容易排除淡像素，也可能损失细笔画。");
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
                 // One pipe instance at a time, created fresh per loop pass; after each client is
                 // served the using block disposes it so the next pass can accept a new connection.
                 using var server = new NamedPipeServerStream(
-                    "Dortebex.AncientBookRestoration.Activate.V1",
+                    ActivationBridge.PipeName,
                     PipeDirection.In,
                     1,
                     PipeTransmissionMode.Byte,
@@ -666,7 +666,7 @@ public partial class MainWindow : Window
         try
         {
             // The previous image is disposed only once the new one is decoded; if decoding fails,
-            // yuantu keeps the previous image, and the later state resets are skipped.
+            // sourceImage keeps the previous image, and the later state resets are skipped.
             await using var stream = await file.OpenReadAsync();
             using SKBitmap bitmap = SKBitmap.Decode(stream)
                 ?? throw new InvalidDataException("无法解码该 PNG。文件可能已损坏。");
@@ -674,9 +674,9 @@ public partial class MainWindow : Window
             // format the PNG decoded to.
             var copy = bitmap.Copy(SKColorType.Bgra8888)
                 ?? throw new InvalidDataException("无法转换 PNG 像素格式。");
-            yuantu?.Dispose();
-            yuantu = copy;
-            alphaPixels = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ExtractAlpha(yuantu);
+            sourceImage?.Dispose();
+            sourceImage = copy;
+            alphaPixels = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ExtractAlpha(sourceImage);
             // Cached components and the threshold sentinel of -1 are reset so the next refresh
             // always rebuilds components for the new image.
             cachedComponents = null;
@@ -684,7 +684,7 @@ public partial class MainWindow : Window
             cachedAlphaThreshold = -1;
             FileText.Text = file.Name;
             DropHint.IsVisible = false;
-            Preview.SetImage(yuantu, false);
+            Preview.SetImage(sourceImage, false);
             RefreshPreview();
         }
         catch (Exception error)
@@ -698,17 +698,17 @@ public partial class MainWindow : Window
 
     private void UpdateDragState(DragEventArgs e)
     {
-        bool has_png = FindFirstPng(e) != null;
-        e.DragEffects = has_png ? DragDropEffects.Copy : DragDropEffects.None;
-        DropZone.BorderBrush = has_png ? Brushes.SeaGreen : Brushes.IndianRed;
+        bool hasPng = FindFirstPng(e) != null;
+        e.DragEffects = hasPng ? DragDropEffects.Copy : DragDropEffects.None;
+        DropZone.BorderBrush = hasPng ? Brushes.SeaGreen : Brushes.IndianRed;
         DropZone.BorderThickness = new Thickness(3);
-        StatusText.Text = has_png ? "松开鼠标即可导入 PNG" : "仅支持拖入 PNG 图片";
+        StatusText.Text = hasPng ? "松开鼠标即可导入 PNG" : "仅支持拖入 PNG 图片";
     }
 
     private void DropZone_DragLeave(object sender, DragEventArgs e)
     {
         ResetDropZoneStyle();
-        StatusText.Text = yuantu == null ? "就绪：请拖入透明背景 PNG，或点击左侧导入按钮" : "预览已更新";
+        StatusText.Text = sourceImage == null ? "就绪：请拖入透明背景 PNG，或点击左侧导入按钮" : "预览已更新";
     }
 
     private async void DropZone_Drop(object sender, DragEventArgs e)
@@ -748,7 +748,7 @@ public partial class MainWindow : Window
     private void Parameter_ValueChanged(object? sender,
         NumericUpDownValueChangedEventArgs e)
     {
-        if (yuantu == null || changingRecommendation) return;
+        if (sourceImage == null || changingRecommendation) return;
         // Restarting the timer debounces rapid edits: the preview refreshes only after input has
         // paused for one timer interval.
         previewTimer.Stop();
@@ -759,7 +759,7 @@ public partial class MainWindow : Window
 
     private void ParameterCheck_Click(object sender, RoutedEventArgs e)
     {
-        if (yuantu != null) RefreshPreview();
+        if (sourceImage != null) RefreshPreview();
     }
 
     private void PreviewTimer_Tick(object? sender, EventArgs e)
@@ -770,7 +770,7 @@ public partial class MainWindow : Window
 
     private void RefreshPreview()
     {
-        if (yuantu == null || alphaPixels == null) return;
+        if (sourceImage == null || alphaPixels == null) return;
         try
         {
             var parameters = ReadParameters();
@@ -779,7 +779,7 @@ public partial class MainWindow : Window
             if (cachedComponents == null || cachedAlphaThreshold != parameters.AlphaThreshold)
             {
                 cachedComponents = Dortebex.AncientBookRestoration.Services.CharacterExtractor.Prepare(
-                    alphaPixels, yuantu.Width, yuantu.Height, parameters.AlphaThreshold);
+                    alphaPixels, sourceImage.Width, sourceImage.Height, parameters.AlphaThreshold);
                 cachedAlphaThreshold = parameters.AlphaThreshold;
                 // The recommendation is recomputed only with the components, so it always matches
                 // the current image and alpha threshold.
@@ -789,24 +789,24 @@ public partial class MainWindow : Window
                 RecommendationText.Text =
                     $"建议：面积 {recommendation.MinArea}，宽/高 1，合并距离 {recommendation.MergeDistance}；Alpha保留当前值。";
             }
-            jianceJG = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ApplyPrepared(
+            detection = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ApplyPrepared(
                 cachedComponents, parameters);
             // Manual strokes are applied after the automatic pass so hand-drawn merges act on the
             // filtered regions.
-            jianceJG = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ApplyManual(
-                jianceJG, manualStrokes);
-            Preview.SetRegions(jianceJG);
+            detection = Dortebex.AncientBookRestoration.Services.CharacterExtractor.ApplyManual(
+                detection, manualStrokes);
+            Preview.SetRegions(detection);
             Preview.SetStrokes(manualStrokes);
-            CountText.Text = "识别区域：" + jianceJG.Regions.Count +
-                (jianceJG.IgnoredPunctuationCount > 0
-                    ? "\u3000已忽略圆圈：" + jianceJG.IgnoredPunctuationCount : "");
+            CountText.Text = "识别区域：" + detection.Regions.Count +
+                (detection.IgnoredPunctuationCount > 0
+                    ? "\u3000已忽略圆圈：" + detection.IgnoredPunctuationCount : "");
             StatusText.Text = "预览已更新\u3000人工合并笔画：" + manualStrokes.Count;
         }
         catch (Exception error)
         {
             // On failure the result is cleared so nothing downstream uses regions from an earlier
             // parameter set.
-            jianceJG = null;
+            detection = null;
             StatusText.Text = "检测失败：" + error.Message;
         }
     }
@@ -851,7 +851,7 @@ public partial class MainWindow : Window
     {
         previewTimer.Stop();
         SavePreferences();
-        yuantu?.Dispose();
+        sourceImage?.Dispose();
         Preview.DisposeContent();
         // Static service events are unsubscribed so the closed window is not kept alive or called
         // after disposal.
@@ -1802,7 +1802,7 @@ public partial class MainWindow : Window
         // export uses the regions the user currently sees.
         previewTimer.Stop();
         RefreshPreview();
-        if (yuantu is null || jianceJG is null)
+        if (sourceImage is null || detection is null)
         {
             StatusText.Text = "请先导入并识别 PNG。";
             return;
@@ -1829,13 +1829,13 @@ public partial class MainWindow : Window
             // The directory dialog may have taken a while, so the detection result is refreshed
             // and null-checked again before it is used.
             RefreshPreview();
-            if (jianceJG is null || yuantu is null)
+            if (detection is null || sourceImage is null)
                 return;
 
             // Values are copied out of the controls here because the background tasks below must
             // not touch UI elements.
-            var source = yuantu;
-            var regions = jianceJG.Regions;
+            var source = sourceImage;
+            var regions = detection.Regions;
             var discard = DiscardSmallCheck.IsChecked == true;
             var minimum = (int)(MinExportPixelsInput.Value ?? 60);
             var padding = (int)(PaddingInput.Value ?? 0);
