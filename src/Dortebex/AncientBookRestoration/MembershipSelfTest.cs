@@ -19,7 +19,7 @@ internal static class MembershipSelfTest
         var code="SELTETIX_Q012_TEST_"+Guid.NewGuid().ToString("N");var h=new Handler();using var http=new HttpClient(h);using var client=new SeltetixMemberClient(new SeltetixMemberOptions{ProductCode=code},http);
         DateTimeOffset now=DateTimeOffset.UtcNow;
         void Seed()=>SeltetixMemberCacheStore.Save(code,new SeltetixMemberCache{ProductCode=code,RequiresDeviceBinding=false,PassportToken="test-passport",ProductToken="test-product",AccessState="active",EnabledModules=new(){"RemoveFloatingDots","CharacterCutout"},ServerTimeUtc=now.ToString("O"),OfflineValidUntilUtc=now.AddDays(3).ToString("O"),LastVerifiedLocalUtc=now.ToString("O"),LastSeenLocalUtc=now.ToString("O")});
-        string Validate(bool entitled,string[]modules)=>JsonSerializer.Serialize(new{success=true,code="OK",message="成功",data=new{token="test-rotated",is_entitled=entitled,access_state=entitled?"active":"locked",enabled_modules=modules,offline_allowed=false,server_time=now.ToString("O"),offline_valid_until=now.AddDays(3).ToString("O")}});
+        string VerifyReply(bool entitled,string[]modules)=>JsonSerializer.Serialize(new{success=true,code="OK",message="成功",data=new{token="test-rotated",is_entitled=entitled,access_state=entitled?"active":"locked",enabled_modules=modules,offline_allowed=false,server_time=now.ToString("O"),offline_valid_until=now.AddDays(3).ToString("O")}});
         try {
             Seed();
             h.Respond=_=>"{\"success\":false,\"code\":\"LICENSE_EXPIRED\",\"message\":\"expired\"}";
@@ -30,12 +30,12 @@ internal static class MembershipSelfTest
             // After a denial, a network failure must not fall back to offline entitlement.
             if(client.RestoreAsync().GetAwaiter().GetResult().IsEntitled)throw new Exception("拒绝后离线放行");
             Seed();
-            h.Respond=r=>Validate(true,new[]{"CharacterCutout"});
+            h.Respond=r=>VerifyReply(true,new[]{"CharacterCutout"});
             var cut=client.RestoreAsync().GetAwaiter().GetResult();
             // The server's module list replaces the cached one, so RemoveFloatingDots is revoked.
             if(cut.CanUseModule("RemoveFloatingDots")||!cut.CanUseModule("CharacterCutout"))throw new Exception("模块撤回无效");
             Seed();
-            h.Respond=r=>Validate(false,Array.Empty<string>());
+            h.Respond=r=>VerifyReply(false,Array.Empty<string>());
             if(client.RestoreAsync().GetAwaiter().GetResult().IsEntitled)throw new Exception("is_entitled=false 放行");
             Seed();
             h.Respond=_=>throw new HttpRequestException("offline");

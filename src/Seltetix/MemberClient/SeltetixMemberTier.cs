@@ -12,7 +12,7 @@ namespace Seltetix.MemberClient;
 public enum SeltetixMemberTier
 {
     /// <summary>
-    /// Values rise with membership level; the shown code sets no other ordering rule.
+    /// Values rise with membership level.
     /// </summary>
     Guest = 0,
     Free = 1,

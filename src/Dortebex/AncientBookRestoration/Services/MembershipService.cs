@@ -37,7 +37,7 @@ internal static class MembershipService
     }
     public static Task RestoreAsync() => Execute(() => client.RestoreAsync());public static Task LoginAsync(string account,string password) => Execute(() => client.LoginAsync(account,password));
     public static Task RegisterAsync(string account,string password,string nickname,string contact) => Execute(() => client.RegisterAsync(account,password,nickname,contact));public static Task RefreshAsync() => Execute(() => client.RefreshEntitlementAsync());
-    public static Task AvatarAsync(string path) => Execute(() => client.UpdateAvatarAsync(path));public static Task LogoutAsync() => Execute(async () => {await client.LogoutAsync();return new SeltetixMemberState{Message="已退出登录"};});
+    public static Task UpdateAvatarAsync(string path) => Execute(() => client.UpdateAvatarAsync(path));public static Task LogoutAsync() => Execute(async () => {await client.LogoutAsync();return new SeltetixMemberState{Message="已退出登录"};});
     public static async Task<bool> RequireAsync(string module)
     {
         // Entitlement is restored before every check, so rights granted or revoked elsewhere take

@@ -13,14 +13,14 @@ using System.Diagnostics;
 public partial class MemberWindow : Window
 {
     private bool working;
-    private readonly DispatcherTimer daoji;
-    private readonly Stopwatch kongxian;
-    private bool zidongGB;
+    private readonly DispatcherTimer autoCloseTimer;
+    private readonly Stopwatch idleClock;
+    private bool autoCloseArmed;
 
     public MemberWindow()
     {
-        daoji = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-        kongxian = new Stopwatch();
+        autoCloseTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        idleClock = new Stopwatch();
         InitializeComponent();
         Opened += async (_, _) => await RefreshUi();
         // Refuses to close while an operation is in flight, so a pending login or refresh never
@@ -28,7 +28,7 @@ public partial class MemberWindow : Window
         Closing += (_, e) => e.Cancel = working;
         Closed += (_, _) =>
         {
-            TingZFanhui();
+            StopAutoClose();
             (Avatar.Source as IDisposable)?.Dispose();
         };
         // Tunnel routing with handledEventsToo set sees input even when a child control such as a
@@ -42,9 +42,9 @@ public partial class MemberWindow : Window
         AddHandler(InputElement.TextInputEvent, new EventHandler<TextInputEventArgs>(OnUserActivity), RoutingStrategies.Tunnel, true);
         // Ticks every 100 ms, so the window closes within about 3.1 seconds of the last input once
         // auto-close is armed.
-        daoji.Tick += (_, _) =>
+        autoCloseTimer.Tick += (_, _) =>
         {
-            if (!zidongGB)
+            if (!autoCloseArmed)
             {
                 return;
             }
@@ -52,10 +52,10 @@ public partial class MemberWindow : Window
             // restarts, so the 3 seconds only count while the user could be watching.
             if (working || !IsActive)
             {
-                kongxian.Restart();
+                idleClock.Restart();
                 return;
             }
-            if (kongxian.Elapsed >= TimeSpan.FromSeconds(3))
+            if (idleClock.Elapsed >= TimeSpan.FromSeconds(3))
             {
                 Close();
             }
@@ -64,33 +64,33 @@ public partial class MemberWindow : Window
 
     private void OnUserActivity(object? sender, RoutedEventArgs e)
     {
-        if (zidongGB)
+        if (autoCloseArmed)
         {
-            kongxian.Restart();
+            idleClock.Restart();
         }
     }
 
-    private void TingZFanhui()
+    private void StopAutoClose()
     {
-        zidongGB = false;
-        daoji.Stop();
-        kongxian.Reset();
+        autoCloseArmed = false;
+        autoCloseTimer.Stop();
+        idleClock.Reset();
         AutoCloseText.IsVisible = false;
     }
 
-    private void KaiSFanhui()
+    private void StartAutoClose()
     {
-        zidongGB = true;
+        autoCloseArmed = true;
         AutoCloseText.IsVisible = true;
-        kongxian.Restart();
-        daoji.Start();
+        idleClock.Restart();
+        autoCloseTimer.Start();
     }
 
-    private void XianSTishi(string text, SeltetixMemberState? state = null)
+    private void ShowNotice(string text, SeltetixMemberState? state = null)
     {
         // Every new notice disarms auto-close. Run re-arms it only after its final RefreshUi
         // notice.
-        TingZFanhui();
+        StopAutoClose();
         Notice.Text = text;
         // Classification reads the notice text itself. Warning wins over success and success over
         // error, so a successful but offline or not-yet-entitled state shows the amber panel.
@@ -130,7 +130,7 @@ public partial class MemberWindow : Window
         Details.Text = state.IsLoggedIn
             ? $"账号：{state.Account}\n会员等级：{state.MemberLevel}\n有效期：{state.ExpireAt}\n{state.AuthNotice}"
             : "";
-        XianSTishi(string.IsNullOrWhiteSpace(state.Message) ? "请登录轻稳堂会员账号。" : state.Message, state);
+        ShowNotice(string.IsNullOrWhiteSpace(state.Message) ? "请登录轻稳堂会员账号。" : state.Message, state);
         // The shown avatar is disposed only once the new one has replaced it, so no render pass
         // during the load meets a disposed bitmap.
         var shown = Avatar.Source as IDisposable;
@@ -146,17 +146,17 @@ public partial class MemberWindow : Window
         {
             return;
         }
-        TingZFanhui();
+        StopAutoClose();
         working = true;
         Form.IsEnabled = false;
-        bool startReturn = false;
+        bool armAutoClose = false;
         try
         {
             await action();
             await RefreshUi();
             // Auto-close is armed only for a login or register that succeeded online. An offline
             // success stays open so its warning remains readable.
-            startReturn = login
+            armAutoClose = login
                 && MembershipService.State.OperationSucceeded
                 && MembershipService.State.IsLoggedIn
                 && !MembershipService.State.IsOffline;
@@ -165,7 +165,7 @@ public partial class MemberWindow : Window
         {
             // Any exception from the action or from RefreshUi replaces the notice with a generic
             // failure.
-            XianSTishi("操作失败，请检查网络和输入后重试。");
+            ShowNotice("操作失败，请检查网络和输入后重试。");
         }
         finally
         {
@@ -177,9 +177,9 @@ public partial class MemberWindow : Window
         }
         // Arming happens after finally so that working is already false. Otherwise the first tick
         // would just restart the clock.
-        if (startReturn)
+        if (armAutoClose)
         {
-            KaiSFanhui();
+            StartAutoClose();
         }
     }
 
@@ -189,7 +189,7 @@ public partial class MemberWindow : Window
         string password = Password.Text ?? "";
         if (account.Length == 0 || password.Length == 0)
         {
-            XianSTishi("请输入账号和密码。");
+            ShowNotice("请输入账号和密码。");
             return;
         }
         if (RegisterMode.IsChecked.GetValueOrDefault())
@@ -198,7 +198,7 @@ public partial class MemberWindow : Window
             // untouched confirm box is rejected.
             if (password != ConfirmPassword.Text)
             {
-                XianSTishi("两次输入的密码不一致。");
+                ShowNotice("两次输入的密码不一致。");
                 return;
             }
             await Run(() => MembershipService.RegisterAsync(account, password, Nickname.Text ?? "", Contact.Text ?? ""), true);
@@ -211,14 +211,14 @@ public partial class MemberWindow : Window
 
     private void Help_Click(object? sender, RoutedEventArgs e)
     {
-        TingZFanhui();
+        StopAutoClose();
         try
         {
             Process.Start(new ProcessStartInfo("https://dortebex.com/feedback.html") { UseShellExecute = true });
         }
         catch (Exception)
         {
-            XianSTishi("链接打开失败，请访问轻稳堂官网的联系页面。");
+            ShowNotice("链接打开失败，请访问轻稳堂官网的联系页面。");
         }
     }
 
@@ -236,10 +236,10 @@ public partial class MemberWindow : Window
     {
         // The file picker can take longer than 3 seconds, so auto-close is stopped before it
         // opens.
-        TingZFanhui();
+        StopAutoClose();
         if (!MembershipService.State.IsLoggedIn)
         {
-            XianSTishi("请先登录。");
+            ShowNotice("请先登录。");
             return;
         }
         try
@@ -259,13 +259,13 @@ public partial class MemberWindow : Window
                 string? path = files[0].TryGetLocalPath();
                 if (path != null)
                 {
-                    await Run(() => MembershipService.AvatarAsync(path));
+                    await Run(() => MembershipService.UpdateAvatarAsync(path));
                 }
             }
         }
         catch (Exception)
         {
-            XianSTishi("头像文件选择失败。");
+            ShowNotice("头像文件选择失败。");
         }
     }
 }
