@@ -84,13 +84,13 @@ public sealed class HoleRepairEdits
         HashSet<int> selected = new();
         if (click)
         {
-            // The squared radius shrinks whenever a pixel is closer, so the seed ends up as the
-            // nearest pixel centre within hitRadius.
-            float radius = hitRadius*hitRadius; int seed = -1;
+            // The squared distance limit shrinks whenever a pixel is closer, so the seed ends up as
+            // the nearest pixel centre within hitRadius.
+            float nearestSquared = hitRadius*hitRadius; int seed = -1;
             foreach (int p in active.Keys)
             {
                 float dx = p % Width + .5f - points[0].X, dy = p / Width + .5f - points[0].Y, d = dx*dx + dy*dy;
-                if (d <= radius) { radius = d; seed = p; }
+                if (d <= nearestSquared) { nearestSquared = d; seed = p; }
             }
             if (seed >= 0) selected.Add(seed);
         }

@@ -187,7 +187,7 @@ public partial class HoleFillPanel : UserControl
         else if (Directory.Exists(path))
         {
             var options = new EnumerationOptions { RecurseSubdirectories = Recursive.IsChecked == true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
-            var out_ = string.IsNullOrWhiteSpace(Output.Text) ? null : Path.GetFullPath(Output.Text);
+            var outputDirectory = string.IsNullOrWhiteSpace(Output.Text) ? null : Path.GetFullPath(Output.Text);
             foreach (var file in Directory.EnumerateFiles(path, "*", options))
             {
                 var parts = Path.GetRelativePath(path, file).Split(Path.DirectorySeparatorChar);
@@ -196,7 +196,7 @@ public partial class HoleFillPanel : UserControl
                 if (parts.Any(p => p.Equals("补孔OK", StringComparison.OrdinalIgnoreCase) || p.Equals("OK", StringComparison.OrdinalIgnoreCase))) continue;
                 // Files inside the chosen output directory are skipped as well. The separator is
                 // appended so that a sibling such as "out2" does not match "out".
-                if (out_ is not null && Path.GetFullPath(file).StartsWith(out_.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
+                if (outputDirectory is not null && Path.GetFullPath(file).StartsWith(outputDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                 // Each found PNG goes back through AddPath so it gets the same full-path and
                 // duplicate checks as a single file.
                 if (Path.GetExtension(file).Equals(".png", StringComparison.OrdinalIgnoreCase)) AddPath(file);
@@ -358,8 +358,7 @@ public partial class HoleFillPanel : UserControl
             Status.Text = "请按住左键圈住漏孔，松开后自动追加。";
             return;
         }
-        var settings = Settings();
-        var options = settings.Options();
+        var options = Settings().Options();
         // The pick radius is a fixed 6 screen pixels turned into image pixels. At zoom 2 it is 3
         // image pixels, and at zoom 0.5 it is 12.
         var radius = (float)(6.0 / Preview.Zoom);
@@ -400,10 +399,8 @@ public partial class HoleFillPanel : UserControl
         if (!Program.HoleFillUiCheck) throw new InvalidOperationException("仅用于隔离的 UI 验收。");
         AddPath(path);
         LoadSelected();
-        var settings = Settings();
-        var options = settings.Options();
-        var preview = await Task.Run(() => StrokeHoleFiller.Fill(original!, options, out _, preview: false));
-        processed = preview;
+        var options = Settings().Options();
+        processed = await Task.Run(() => StrokeHoleFiller.Fill(original!, options, out _, preview: false));
         CompareButton.IsEnabled = true;
         Preview.SetImage(processed, true);
         UpdateLayout(); // 面板刚显示时尚未布局；先完成布局，免得挂起的适应画布稍后覆盖 1.2 倍缩放。
@@ -415,8 +412,7 @@ public partial class HoleFillPanel : UserControl
         if (CompareButton.IsEnabled) throw new("参数改变后旧预览未失效。");
         // 恢复默认参数，让后续的修补标记核验走真实的“预览修补”路径，而不是人工染色。
         Area.Value = 110;
-        settings = Settings();
-        options = settings.Options();
+        options = Settings().Options();
         var repaired = await Task.Run(() => (Output: StrokeHoleFiller.Fill(original!, options, out var summary, preview: true), Summary: summary));
         processed = repaired.Output;
         Preview.SetImage(processed, true);
@@ -485,17 +481,17 @@ public partial class HoleFillPanel : UserControl
         {
             if (!await MembershipService.RequireAsync("HoleFill")) { Status.Text = MembershipService.AuthorizationMessage; return; }
             cancellation!.Token.ThrowIfCancellationRequested();
-            var results = await Task.Run(() => (Output: StrokeHoleFiller.Fill(original!, options, out var summary, cancellation!.Token, preview: true), Summary: summary));
+            var repaired = await Task.Run(() => (Output: StrokeHoleFiller.Fill(original!, options, out var summary, cancellation!.Token, preview: true), Summary: summary));
             // The bitmap produced after a cancel request is disposed before rethrowing, because
             // nothing else holds a reference to it once the exception leaves.
-            if (cancellation!.Token.IsCancellationRequested) { results.Output.Dispose(); cancellation.Token.ThrowIfCancellationRequested(); }
+            if (cancellation!.Token.IsCancellationRequested) { repaired.Output.Dispose(); cancellation.Token.ThrowIfCancellationRequested(); }
             processed?.Dispose();
-            processed = results.Output;
-            edits[previewPath!] = new(processed, results.Summary, previewPath!);
+            processed = repaired.Output;
+            edits[previewPath!] = new(processed, repaired.Summary, previewPath!);
             Preview.SetImage(processed, true);
-            AttachRepairs(results.Summary);
+            AttachRepairs(repaired.Summary);
             SetComparisonState(true);
-            Status.Text = $"预览：填补 {results.Summary.FilledRegions} 处 / {results.Summary.FilledPixels} 像素（尚未输出）。可切换原图／补孔后对照。";
+            Status.Text = $"预览：填补 {repaired.Summary.FilledRegions} 处 / {repaired.Summary.FilledPixels} 像素（尚未输出）。可切换原图／补孔后对照。";
         }
         catch (OperationCanceledException) { Status.Text = "预览已取消。"; }
         catch (Exception ex) { Status.Text = ex.Message; }
