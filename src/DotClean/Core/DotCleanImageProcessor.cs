@@ -30,12 +30,12 @@ public static class DotCleanImageProcessor
     {
         int count = width * height, max = options.MaxFloatingArea;
         var background = options.BackgroundColor;
-        int tolerance = options.Tolerance * options.Tolerance;
+        int toleranceSquared = options.Tolerance * options.Tolerance;
         var labels = new int[count];
         for (int i = 0; i < count; i++)
         {
             int p = i * 4, r = pixels[p] - background.R, g = pixels[p + 1] - background.G, b = pixels[p + 2] - background.B;
-            if (pixels[p + 3] == 0 || r * r + g * g + b * b <= tolerance) labels[i] = -1;
+            if (pixels[p + 3] == 0 || r * r + g * g + b * b <= toleranceSquared) labels[i] = -1;
         }
 
         var areas = new List<int> { 0 };

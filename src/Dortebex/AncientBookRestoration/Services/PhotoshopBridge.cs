@@ -98,7 +98,7 @@ public sealed class PhotoshopBridge
                     var running=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach(var process in System.Diagnostics.Process.GetProcessesByName("Photoshop")){using(process)try{var path=process.MainModule?.FileName;if(path!=null)running.Add(path);}catch(System.ComponentModel.Win32Exception){}}
                     var instances=new Dictionary<string,Type>(StringComparer.OrdinalIgnoreCase);
-                    foreach(var progId in ids){var type=Type.GetTypeFromProgID(progId);if(type==null)continue;using var exe=Registry.ClassesRoot.OpenSubKey(@"CLSID\"+type.GUID.ToString("B")+@"\LocalServer32");var command=Regex.Match(exe?.GetValue(null) as string??"","^\"?(.+?\\.exe)",RegexOptions.IgnoreCase);if(command.Success&&running.Contains(command.Groups[1].Value))instances[command.Groups[1].Value]=type;}
+                    foreach(var progId in ids){var type=Type.GetTypeFromProgID(progId);if(type==null)continue;using var exe=Registry.ClassesRoot.OpenSubKey(@"CLSID\"+type.GUID.ToString("B")+@"\LocalServer32");var match=Regex.Match(exe?.GetValue(null) as string??"","^\"?(.+?\\.exe)",RegexOptions.IgnoreCase);if(match.Success&&running.Contains(match.Groups[1].Value))instances[match.Groups[1].Value]=type;}
                     if(instances.Count>1)throw new InvalidOperationException("多个 Photoshop 版本同时运行，请在列表中指定一个版本注册项。");
                     if(instances.Count==1)app=Activator.CreateInstance(instances.Values.First());
                 }
