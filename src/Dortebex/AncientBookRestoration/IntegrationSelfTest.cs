@@ -45,7 +45,7 @@ internal static class IntegrationSelfTest
         File.WriteAllText(Path.Combine(dir,"result.txt"),"PASS: 8-neighbor, area boundary, protected color, neighbor distance, transparency, dimensions, source unchanged, unique output, guest denied");
         Console.WriteLine("INTEGRATION_SELF_TEST_OK");
     }
-    internal static async Task PhotoshopAsync()
+    internal static async Task RunPhotoshopAsync()
     {
         var dir=Path.GetFullPath("BY/验收/V1.4.1");Directory.CreateDirectory(dir);
         var bridge=new Services.PhotoshopBridge();

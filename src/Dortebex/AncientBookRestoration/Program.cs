@@ -24,7 +24,7 @@ sealed class Program {
         }
         if (args.Length == 1 && args[0] == "--activation-self-test") { ActivationSelfTest.Run(); return; }
         if (args.Length == 1 && args[0] == "--integration-self-test") { IntegrationSelfTest.Run(); MembershipSelfTest.Run(); return; }
-        if (args.Length == 1 && args[0] == "--clean-ps-self-test") { IntegrationSelfTest.PhotoshopAsync().GetAwaiter().GetResult(); return; }
+        if (args.Length == 1 && args[0] == "--clean-ps-self-test") { IntegrationSelfTest.RunPhotoshopAsync().GetAwaiter().GetResult(); return; }
         // There is no return here on purpose, so the app still starts normally with both UI check
         // paths set.
         if (args.Length == 2 && args[0]=="--replacement-ui-check") { ReplacementUiCheckPath = args[1]; UiCheckPath = args[1]; }

@@ -195,10 +195,10 @@ internal static class SelfTest
         if (!beforeAlpha.SequenceEqual(CharacterExtractor.ExtractAlpha(source))) {
             throw new InvalidOperationException("检测不应修改原图透明度。");
         }
-        string recommendRoot = Path.Combine(Path.GetTempPath(),
+        string tempRoot = Path.Combine(Path.GetTempPath(),
             "SELTETIX-AncientBook-SelfTest-" + Guid.NewGuid().ToString("N"));
         try {
-            string configPath = Path.Combine(recommendRoot, "settings.json");
+            string configPath = Path.Combine(tempRoot, "settings.json");
             var prepared = CharacterExtractor.Prepare(
                 CharacterExtractor.ExtractAlpha(source), source.Width, source.Height, 10);
             // Recommended values must stay at least 1 and keep the requested alpha threshold.
@@ -224,7 +224,7 @@ internal static class SelfTest
                 loadedPreferences.MinPixels != 123) {
                 throw new InvalidOperationException("设置记忆测试失败。");
             }
-            string libraryRoot = Path.Combine(recommendRoot, "library");
+            string libraryRoot = Path.Combine(tempRoot, "library");
             string folder = Path.Combine(libraryRoot, "常用字");
             // The __MACOSX folder and the "._" AppleDouble files are archive metadata that the
             // scan must skip, leaving exactly three real PNGs.
@@ -273,7 +273,7 @@ internal static class SelfTest
             int reported = 0;
             // Progress must be reported once per file, in order 1 and then 2, with a total of 2.
             int exported = CharacterExtractor.Export(
-                source, detected.Regions, recommendRoot, 2, (done, total) => {
+                source, detected.Regions, tempRoot, 2, (done, total) => {
                     if (done != reported + 1 || total != 2) {
                         throw new InvalidOperationException("导出进度顺序错误。");
                     }
@@ -282,7 +282,7 @@ internal static class SelfTest
             if (reported != 2) {
                 throw new InvalidOperationException("导出进度未到完成状态。");
             }
-            if (exported != 2 || Directory.GetFiles(recommendRoot, "*.png").Length != 2) {
+            if (exported != 2 || Directory.GetFiles(tempRoot, "*.png").Length != 2) {
                 throw new InvalidOperationException("透明 PNG 导出自检失败。");
             }
             // A 2-pixel stroke from x=20 to x=80 touches both rectangles (10–30 and 70–95), so
@@ -295,7 +295,7 @@ internal static class SelfTest
                 CharacterExtractor.ApplyManual(detected, Array.Empty<ManualStroke>()).Regions.Count != 2) {
                 throw new InvalidOperationException("笔刷合并或撤销自检失败。");
             }
-            string mergedRoot = Path.Combine(recommendRoot, "merged");
+            string mergedRoot = Path.Combine(tempRoot, "merged");
             if (CharacterExtractor.Export(source, merged.Regions, mergedRoot, 0, null) != 1) {
                 throw new InvalidOperationException("人工合并导出数量错误。");
             }
@@ -311,7 +311,7 @@ internal static class SelfTest
         finally {
             // The temporary tree is removed even when a check throws, so failed runs leave no
             // files behind.
-            if (Directory.Exists(recommendRoot)) Directory.Delete(recommendRoot, true);
+            if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true);
         }
     }
 }

@@ -18,8 +18,8 @@ internal static class ActivationBridge {
 	/// 向最多12个、每个150毫秒的激活通道尝试中的第一个建立成功的实例发送一个通知字节。
 	/// </summary>
 	/// <param name="clean">
-	/// <see langword="true"/> 以<c>2</c>发送安全清理请求；
-	/// <see langword="false"/> 以<c>1</c>发送标准激活。
+	/// <see langword="true"/> 以<c>2</c>发送剔除游离点请求；
+	/// <see langword="false"/> 以<c>1</c>发送替换字请求。
 	/// </param>
 	/// <param name="pipeName">
 	/// 要通知的单实例管道名称；为<see langword="null"/>时使用<see cref="PipeName"/>。

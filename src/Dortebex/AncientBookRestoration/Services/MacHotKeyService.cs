@@ -149,9 +149,7 @@ internal static class MacHotKeyService
         if (value.Length == 0) return;
         var (keyCode, modifiers) = Parse(value);
         var hotKeyId = new EventHotKeyId { Signature = Signature, Id = id };
-        int result;
-        nint reference;
-        result = RegisterEventHotKey(keyCode, modifiers, hotKeyId, GetApplicationEventTarget(), 0, out reference);
+        int result = RegisterEventHotKey(keyCode, modifiers, hotKeyId, GetApplicationEventTarget(), 0, out nint reference);
         // Result -9878 is reported as the combo already being taken; any other non-zero code is
         // reported as a refusal.
         if (result != 0) throw new InvalidOperationException(label + "快捷键 " + value + " " + (result == -9878 ? "已被系统或其他软件占用" : "被 macOS 拒绝登记") + "（" + result + "）。");
@@ -170,9 +168,7 @@ internal static class MacHotKeyService
 
     private static int HandleEvent(nint nextHandler, nint theEvent, nint userData)
     {
-        EventHotKeyId hotKeyId;
-        uint actualSize;
-        int result = GetEventParameter(theEvent, EventParamDirectObject, TypeEventHotKeyId, nint.Zero, (uint)Marshal.SizeOf<EventHotKeyId>(), out actualSize, out hotKeyId);
+        int result = GetEventParameter(theEvent, EventParamDirectObject, TypeEventHotKeyId, nint.Zero, (uint)Marshal.SizeOf<EventHotKeyId>(), out _, out EventHotKeyId hotKeyId);
         // Only our signature with id 1 or 2 raises Invoked: true for cleanup, false for
         // replacement.
         if (result == 0 && hotKeyId.Signature == Signature && (hotKeyId.Id == 1 || hotKeyId.Id == 2))
