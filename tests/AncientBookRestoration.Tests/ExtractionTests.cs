@@ -22,7 +22,7 @@ public class ExtractionTests
     [Fact]
     public void SelfTestDetectsRecommendsMergesAndExports()
     {
-        // J3/J6 and the preferences round trip, as `--self-test` runs them.
+        // Detection, export and the preferences round trip, as `--self-test` runs them.
         SelfTest.Run();
     }
 

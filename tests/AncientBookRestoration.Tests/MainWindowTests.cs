@@ -79,7 +79,7 @@ public sealed class MainWindowTests
     [AvaloniaFact]
     public async Task ADroppedPngIsDetectedAndAFileThatCannotBeDecodedKeepsIt()
     {
-        // J3 through the drop zone: a page, then a file that is not a PNG inside.
+        // Detection through the drop zone: a page, then a file that is not a PNG inside.
         var window = new MainWindow();
         window.Show();
         window.FindControl<Button>("ExtractionTab")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

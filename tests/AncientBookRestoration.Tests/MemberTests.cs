@@ -8,7 +8,7 @@ public sealed class MemberTests
     [Fact]
     public void MemberClientDeniesRevokesGraceAndLogsOutThroughTheCache()
     {
-        // J14 against a fake HttpMessageHandler, the cache running through the DPAPI stand-in.
+        // The member client against a fake HttpMessageHandler, the cache running through the DPAPI stand-in.
         string folder = Directory.CreateTempSubdirectory("member-selftest-").FullName, report = Path.Combine(folder, "BY", "验收", "V1.4.1");
         Directory.CreateDirectory(report);
         Assert.Contains("MEMBER_SELF_TEST_OK", SelfTestRunner.Run(folder, MembershipSelfTest.Run));

@@ -39,7 +39,7 @@ public sealed class UiCheckTests
         }
     }
 
-    /// <summary>J12: the library scan, search by pinyin and by character, and the preview, as --replacement-ui-check runs them.</summary>
+    /// <summary>The library scan, search by pinyin and by character, and the preview, as --replacement-ui-check runs them.</summary>
     [AvaloniaFact]
     public async Task ReplacementCheckPassesOnTheFixtureLibrary()
     {
